@@ -14,7 +14,7 @@ public class UpdateService
     public const string CURRENT_VERSION = "2.0.0";
 
     private static string UPDATE_CHECK_URL =>
-        "https://dashboard.zennotra.link/".TrimEnd('/') + "/api_check_update.php";
+        Form1.DashboardUrl.TrimEnd('/') + "/api_check_update.php";
     private static readonly HttpClient _httpClient = new HttpClient();
 
     private static DialogResult ShowTopMostDialog(Form ownerForm, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
@@ -104,7 +104,7 @@ public class UpdateService
             string zipPath = Path.Combine(tempDir, "patch.zip");
 
             var dlBytes = await _httpClient.GetByteArrayAsync(downloadUrl);
-            await File.WriteAllBytesAsync(zipPath, dlBytes);
+            File.WriteAllBytes(zipPath, dlBytes);
 
             int gameProcessId = Process.GetCurrentProcess().Id;
             var targetDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
