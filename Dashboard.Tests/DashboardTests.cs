@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Dashboard.Services;
+using Xunit;
+
+public class DashboardTests : FormTest
+{
+    [Fact]
+    public void StartOpensThePageAndPostsSettingsAndCharacters()
+    {
+        File.WriteAllText("Dashboard.ini", "0,1,");
+        Start();
+
+        var page = Page.ToString();
+        Assert.Contains("navigate http://127.0.0.1:9/", page);
+        Assert.Contains("message {\"type\":\"settings\",\"data\":\"0,1,\"}", page);
+        Assert.Contains("message {\"type\":\"characters\",\"data\":[", page);
+    }
+
+    [Fact]
+    public void SaveSettingMakesTheDefaultsThenChangesOneValue()
+    {
+        Start();
+        Assert.Equal(true, Bridge.exeFunctionAwesomium(3, "2", "0"));
+        Assert.StartsWith("1,1,0,1,", File.ReadAllText("Dashboard.ini"));
+
+        Bridge.exeFunctionAwesomium(3, "0", "0");
+        Assert.StartsWith("0,1,0,1,", File.ReadAllText("Dashboard.ini"));
+    }
+
+    [Fact]
+    public void ToastIsShownOnlyWhileNotificationsAreOn()
+    {
+        Start();
+        Bridge.exeFunctionAwesomium(5, "Event", "Starts in 5 minutes");
+        Assert.Single(Open<ToastNotificationForm>());
+        Open<ToastNotificationForm>()[0].Close();
+
+        Bridge.exeFunctionAwesomium(19, false);
+        Bridge.exeFunctionAwesomium(5, "Event", "Starts in 5 minutes");
+        Assert.Empty(Open<ToastNotificationForm>());
+    }
+
+    [Fact]
+    public void ShaderToggleRenamesTheLayerBothWaysAndSaysWhenThereIsNone()
+    {
+        Start();
+        Bridge.exeFunctionAwesomium(11);
+        Assert.Empty(Directory.GetFiles(Folder, "opengl32.dll*"));
+        Assert.Single(Open<ToastNotificationForm>());
+
+        File.WriteAllText("opengl32.dll", "shader");
+        Bridge.exeFunctionAwesomium(11);
+        Assert.Equal(new[] { "opengl32.dll.off" }, Directory.GetFiles(Folder, "opengl32.dll*").Select(Path.GetFileName));
+
+        Bridge.exeFunctionAwesomium(11);
+        Assert.Equal(new[] { "opengl32.dll" }, Directory.GetFiles(Folder, "opengl32.dll*").Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void WindowCommandsSetTopMostCompactModeAndClose()
+    {
+        Start();
+        int normalWidth = Form.Width;
+        Bridge.exeFunctionAwesomium(18, true);
+        Bridge.exeFunctionAwesomium(16, "1");
+        Assert.True(Form.TopMost);
+        Assert.True(Form.Width < normalWidth);
+
+        Bridge.exeFunctionAwesomium(16, false);
+        Assert.Equal(normalWidth, Form.Width);
+
+        Bridge.exeFunctionAwesomium(1993);
+        Assert.True(Form.IsDisposed);
+    }
+
+    [Fact]
+    public void DonateOverlayStaysClosedForTheUnsignedLibrary()
+    {
+        Start();
+        Assert.Equal("", DonateConfig.DonateConfig.GetDonateUrl());
+
+        Bridge.exeFunctionAwesomium(28, "Alice");
+        Pump(100);
+        Assert.Equal(new Form[] { Form }, Application.OpenForms.Cast<Form>());
+    }
+
+    [Fact]
+    public void OverlayShowsTheTitleStatsForAnEnabledCharacterUntilItsClientGoes()
+    {
+        Start();
+        using var overlays = new OverlayManager(Form);
+        overlays.SetOverlayState("Alice", true);
+        var alice = new GameAnalyticsData
+        {
+            Pid = 4242, HWnd = Form.Handle.ToInt64(), Character = "Alice",
+            WindowTitle = "Game [Alice] Level: [400] Master Level: [20] Resets: 3"
+        };
+        var bob = new GameAnalyticsData { Pid = 4343, HWnd = Form.Handle.ToInt64(), Character = "Bob", WindowTitle = "Game [Bob] Level: [350]" };
+
+        overlays.UpdateOverlays(new List<GameAnalyticsData> { alice, bob }, "Blood Castle");
+        Pump(200);
+        var shown = Assert.Single(Open<GameOverlayForm>());
+        Assert.Equal("Alice - Lv: 400 | mL: 20 | Rs: 3", shown.Controls[0].Text);
+        Assert.Equal("Next Event: Blood Castle", shown.Controls[2].Text);
+
+        overlays.UpdateOverlays(new List<GameAnalyticsData> { bob }, "");
+        Pump(100);
+        Assert.Empty(Open<GameOverlayForm>());
+        Assert.True(shown.IsDisposed);
+    }
+}
