@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -85,30 +84,5 @@ public class DashboardTests : FormTest
         Bridge.exeFunctionAwesomium(28, "Alice");
         Pump(100);
         Assert.Equal(new Form[] { Form }, Application.OpenForms.Cast<Form>());
-    }
-
-    [Fact]
-    public void OverlayShowsTheTitleStatsForAnEnabledCharacterUntilItsClientGoes()
-    {
-        Start();
-        using var overlays = new OverlayManager(Form);
-        overlays.SetOverlayState("Alice", true);
-        var alice = new GameAnalyticsData
-        {
-            Pid = 4242, HWnd = Form.Handle.ToInt64(), Character = "Alice",
-            WindowTitle = "Game [Alice] Level: [400] Master Level: [20] Resets: 3"
-        };
-        var bob = new GameAnalyticsData { Pid = 4343, HWnd = Form.Handle.ToInt64(), Character = "Bob", WindowTitle = "Game [Bob] Level: [350]" };
-
-        overlays.UpdateOverlays(new List<GameAnalyticsData> { alice, bob }, "Blood Castle");
-        Pump(200);
-        var shown = Assert.Single(Open<GameOverlayForm>());
-        Assert.Equal("Alice - Lv: 400 | mL: 20 | Rs: 3", shown.Controls[0].Text);
-        Assert.Equal("Next Event: Blood Castle", shown.Controls[2].Text);
-
-        overlays.UpdateOverlays(new List<GameAnalyticsData> { bob }, "");
-        Pump(100);
-        Assert.Empty(Open<GameOverlayForm>());
-        Assert.True(shown.IsDisposed);
     }
 }

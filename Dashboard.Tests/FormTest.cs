@@ -37,14 +37,21 @@ public abstract class FormTest : IDisposable
         Pump(300);
     }
 
-    protected static void Pump(int milliseconds)
+    protected static void Pump(int milliseconds) => WaitFor(() => false, milliseconds);
+
+    /// <summary>
+    /// Runs the UI's events until the condition holds or the time is up.
+    /// </summary>
+    protected static bool WaitFor(Func<bool> condition, int milliseconds)
     {
         var until = DateTime.Now.AddMilliseconds(milliseconds);
-        while (DateTime.Now < until)
+        while (!condition())
         {
+            if (DateTime.Now > until) return false;
             Application.DoEvents();
             Thread.Sleep(10);
         }
+        return true;
     }
 
     protected static T[] Open<T>() where T : Form => Application.OpenForms.OfType<T>().ToArray();

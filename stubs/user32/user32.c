@@ -17,6 +17,7 @@ typedef BOOL (*WNDENUMPROC)(HWND, long);
 
 #define SW_HIDE 0
 #define SW_MINIMIZE 6
+#define HWND_TOPMOST ((HWND)-1)
 #define SWP_NOSIZE 0x0001
 #define SWP_NOMOVE 0x0002
 #define SWP_NOZORDER 0x0004
@@ -227,15 +228,20 @@ BOOL ShowWindow(HWND hwnd, int command)
 BOOL SetWindowPos(HWND hwnd, HWND insert_after, int x, int y, int width, int height, unsigned int flags)
 {
     BOOL done = 0;
-    (void)insert_after;
     if (enter()) {
-        Window window = top_level(hwnd);
+        Window window = top_level(hwnd), owner = 0;
         if (window) {
             XWindowChanges changes = { .x = x, .y = y, .width = width, .height = height, .stack_mode = Above };
             unsigned int mask = 0;
             if (!(flags & SWP_NOMOVE)) mask |= CWX | CWY;
             if (!(flags & SWP_NOSIZE) && width > 0 && height > 0) mask |= CWWidth | CWHeight;
             if (!(flags & SWP_NOZORDER)) mask |= CWStackMode;
+            /* Not topmost, an owned window goes just above its owner rather than over all. */
+            if (!(flags & SWP_NOZORDER) && insert_after != HWND_TOPMOST &&
+                XGetTransientForHint(dpy, window, &owner) && owner) {
+                changes.sibling = owner;
+                mask |= CWSibling;
+            }
             XConfigureWindow(dpy, window, mask, &changes);
             if (flags & SWP_SHOWWINDOW) XMapWindow(dpy, window);
             if (flags & SWP_HIDEWINDOW) XUnmapWindow(dpy, window);
