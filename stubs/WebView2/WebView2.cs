@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -72,7 +73,7 @@ namespace Microsoft.Web.WebView2.Core
         private static void ReadCalls()
         {
             string? line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = ReadLine()) != null)
             {
                 if (line.Trim().Length == 0) continue;
                 try
@@ -84,6 +85,22 @@ namespace Microsoft.Web.WebView2.Core
                     while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
                     Console.WriteLine("error " + ex.Message);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Null at the end of the input, and when it cannot be read, as for a program that the updater
+        /// restarted in the background of a terminal.
+        /// </summary>
+        private static string? ReadLine()
+        {
+            try
+            {
+                return Console.ReadLine();
+            }
+            catch (IOException)
+            {
+                return null;
             }
         }
 
