@@ -21,6 +21,13 @@ public abstract class FormTest : IDisposable
     private readonly string _previousFolder = Environment.CurrentDirectory;
     private readonly TextWriter _previousOut = Console.Out;
 
+    static FormTest()
+    {
+        // Under Mono, an analytics sample that is waiting on Invoke when its form closes keeps its
+        // pool thread; enough threads keep later tests' timers and requests from queueing behind.
+        ThreadPool.SetMinThreads(64, 64);
+    }
+
     protected FormTest()
     {
         Directory.CreateDirectory(Folder);
