@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Dashboard.Services;
+using Mono.Unix;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -90,5 +93,70 @@ public class GameClientTests : FormTest
         var area = Screen.PrimaryScreen.WorkingArea;
         Assert.Equal((area.Left, area.Top, area.Width / 2, area.Height), (left.Left, left.Top, left.Right - left.Left, left.Bottom - left.Top));
         Assert.Equal((left.Right, left.Top, left.Bottom), (right.Left, right.Top, right.Bottom));
+    }
+
+    [Fact]
+    public void DiscordShowsTheSelectedRunningCharacterAndKeepsItsClientOnAConfigThatDoesNotParse()
+    {
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Folder);
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixEndPoint(Path.Combine(Folder, "discord-ipc-0")));
+        listener.Listen(1);
+        var frames = new List<JObject>();
+        new Thread(() => AnswerDiscord(listener, frames)) { IsBackground = true }.Start();
+        Start();
+        Assert.True(WaitFor(() => Page.ToString().Contains("\"type\":\"analytics\""), 3000));
+
+        Bridge.exeFunctionAwesomium(24, "{\"enabled\":true,\"appId\":\"123456789012345678\"}");
+        Bridge.exeFunctionAwesomium(23, "Alice");
+        Bridge.exeFunctionAwesomium(24, "not json");
+        Bridge.exeFunctionAwesomium(22, "Blood Castle");
+        Assert.True(WaitFor(() => Activities(frames).Any(a => (string)a?["state"] == "Next Event: Blood Castle"), 5000));
+        Assert.Equal("123456789012345678", (string)frames[0]["client_id"]);
+        Assert.Equal("Alice", (string)Activities(frames).Last()["details"]);
+
+        Bridge.exeFunctionAwesomium(23, "Nobody");
+        Assert.True(WaitFor(() => Activities(frames).Last() == null, 5000));
+    }
+
+    private static JToken[] Activities(List<JObject> frames)
+    {
+        lock (frames) return frames.Where(f => (string)f["cmd"] == "SET_ACTIVITY").Select(f => f["args"]["activity"]).Select(a => a.Type == JTokenType.Null ? null : a).ToArray();
+    }
+
+    /// <summary>
+    /// The Discord client's side of one connection: READY for the handshake, each command answered
+    /// with its cmd and nonce; every frame received is kept.
+    /// </summary>
+    private static void AnswerDiscord(Socket listener, List<JObject> frames)
+    {
+        try
+        {
+            using var connection = listener.Accept();
+            var header = new byte[8];
+            while (Receive(connection, header))
+            {
+                var body = new byte[BitConverter.ToInt32(header, 4)];
+                Receive(connection, body);
+                var frame = JObject.Parse(Encoding.UTF8.GetString(body));
+                lock (frames) frames.Add(frame);
+                var reply = BitConverter.ToInt32(header, 0) == 0
+                    ? JObject.Parse("{\"cmd\":\"DISPATCH\",\"evt\":\"READY\",\"data\":{\"v\":1,\"config\":{},\"user\":{\"id\":\"1\",\"username\":\"test\"}}}")
+                    : new JObject { ["cmd"] = frame["cmd"], ["nonce"] = frame["nonce"], ["data"] = frame["args"]?["activity"] };
+                var answer = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
+                connection.Send(BitConverter.GetBytes(1).Concat(BitConverter.GetBytes(answer.Length)).Concat(answer).ToArray());
+            }
+        }
+        catch (Exception)
+        {
+            // The connection or the test has ended.
+        }
+    }
+
+    private static bool Receive(Socket connection, byte[] buffer)
+    {
+        for (int read = 0, count; read < buffer.Length; read += count)
+            if ((count = connection.Receive(buffer, read, buffer.Length - read, SocketFlags.None)) == 0) return false;
+        return true;
     }
 }
