@@ -76,6 +76,19 @@ public class DashboardTests : FormTest
     }
 
     [Fact]
+    public void OpenCommandsStartNoLocalProgram()
+    {
+        Start();
+        var program = Path.Combine(Folder, "open.sh");
+        File.WriteAllText(program, "#!/bin/sh\ntouch opened\n");
+        new Mono.Unix.UnixFileInfo(program).FileAccessPermissions = Mono.Unix.FileAccessPermissions.UserReadWriteExecute;
+
+        Bridge.exeFunctionAwesomium(4, program);
+        Pump(500);
+        Assert.False(File.Exists("opened"));
+    }
+
+    [Fact]
     public void DonateOverlayStaysClosedForTheUnsignedLibrary()
     {
         Start();

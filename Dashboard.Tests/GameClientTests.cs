@@ -76,6 +76,20 @@ public class GameClientTests : FormTest
     }
 
     [Fact]
+    public void HiddenOverlaysStayHiddenAfterTheNextSync()
+    {
+        Start();
+        using var overlays = new OverlayManager(Form);
+        overlays.SetOverlayState("Alice", true);
+        overlays.UpdateOverlays(new List<GameAnalyticsData> { new GameAnalyticsData { Pid = _alice.Id, HWnd = Window(_alice).ToInt64(), Character = "Alice" } }, "");
+        Assert.True(WaitFor(() => Open<GameOverlayForm>().Length == 1, 3000));
+
+        overlays.HideAll();
+        Pump(300);
+        Assert.DoesNotContain(Open<GameOverlayForm>(), overlay => overlay.Visible);
+    }
+
+    [Fact]
     public void HideShowAndArrangeMoveTheClientWindows()
     {
         Start();

@@ -61,7 +61,7 @@ public class UpdateServiceTests : FormTest
         Assert.True(WaitFor(() => _dialogs.Count > 0, 5000));
         Assert.Equal("/api_check_update.php?v=2.0.0", query);
         Assert.Equal(new[] { "Dashboard Update" }, _dialogs);
-        Assert.False(Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp_patch")));
+        Assert.False(server.GetContextAsync().Wait(300));
     }
 
     [Fact]

@@ -143,6 +143,10 @@ public class DashboardJsBridge
     }
     private void OpenUrl(string url)
     {
+        // Only web addresses go to the shell, so the page cannot start a local file or another
+        // protocol's handler.
+        if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
+            !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
         try
         {
             Process.Start(new ProcessStartInfo

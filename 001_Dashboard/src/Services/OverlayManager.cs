@@ -202,7 +202,8 @@ namespace Dashboard.Services
         }
 
         /// <summary>
-        /// Hides all overlays, marshalling to the UI thread when needed.
+        /// Hides all overlays until each character's overlay is enabled again, marshalling to the
+        /// UI thread when needed.
         /// </summary>
         public void HideAll()
         {
@@ -212,6 +213,7 @@ namespace Dashboard.Services
                 return;
             }
 
+            _enabledOverlays.Clear();
             foreach (var item in _overlays.Values)
             {
                 if (item?.Form != null && !item.Form.IsDisposed)

@@ -94,12 +94,16 @@ public class UpdateService
                         Process.Start(new ProcessStartInfo { FileName = downloadUrl, UseShellExecute = true });
                         return;
                     }
-                    catch { return; }
+                    catch (Exception ex)
+                    {
+                        ShowTopMostDialog(ownerForm, "Unable to open the download page: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                 }
                 return;
             }
 
-            string tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp_patch");
+            string tempDir = Path.Combine(Path.GetTempPath(), "temp_patch");
             if (!Directory.Exists(tempDir)) Directory.CreateDirectory(tempDir);
             string zipPath = Path.Combine(tempDir, "patch.zip");
 
