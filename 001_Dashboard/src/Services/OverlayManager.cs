@@ -317,9 +317,10 @@ namespace Dashboard.Services
                 string extraStats = "";
 
                 // Normal Level
-                var lvMatch = System.Text.RegularExpressions.Regex.Match(winTitle, @"Level:\s*\[?(?<v>\d+)\]?");
-                // Each regex takes the first match, so a title such as "Level: [400] Master Level:
-                // [20] Resets: 3" gives "Lv: 400 | mL: 20 | Rs: 3".
+                var lvMatch = System.Text.RegularExpressions.Regex.Match(winTitle, @"(?<!Master )Level:\s*\[?(?<v>\d+)\]?");
+                // Each regex takes the first match, and the normal level skips "Master Level:", so a
+                // title such as "Level: [400] Master Level: [20] Resets: 3" gives
+                // "Lv: 400 | mL: 20 | Rs: 3".
                 if (lvMatch.Success) extraStats += $"Lv: {lvMatch.Groups["v"].Value}";
 
                 // Master Level

@@ -177,10 +177,8 @@ namespace Dashboard.Services
 
         private int CalculateRequiredHeight(string titleText, string msgText, int width)
         {
-            // 400 - 23 - 52 - 10 = 315 px wrap width, which is wider than the 312 px OnPaint uses
-            // (400 - 58 - 30), so a message close to a line break may measure one line shorter
-            // than it draws.
-            int textAreaWidth = width - 23 - 52 - 10; // 85px total
+            // 400 - 58 - 30 = 312 px wrap width, the same text area OnPaint draws the message in.
+            int textAreaWidth = width - 58 - 30; // 88px total
             int titleH = 24;
             int msgH = 36;
 
@@ -189,7 +187,7 @@ namespace Dashboard.Services
             using (var msgFont = new Font("Segoe UI", 9.5f, FontStyle.Regular))
             {
                 // The message is measured with the same font as OnPaint so wrapped lines add
-                // height; the title is assumed to fit on one 24 px line.
+                // height; the title is drawn on one 24 px line.
                 msgH = (int)Math.Ceiling(g.MeasureString(msgText, msgFont, textAreaWidth).Height);
             }
 
@@ -375,8 +373,10 @@ namespace Dashboard.Services
 
             using (var titleFont = new Font("Segoe UI", 10.5f, FontStyle.Bold))
             using (var titleBrush = new SolidBrush(Color.FromArgb(245, 197, 66)))
+            using (var sfTitle = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter })
             {
-                g.DrawString(_title, titleFont, titleBrush, new PointF(textX, titleY));
+                // A title wider than the text area ends in an ellipsis before the close button.
+                g.DrawString(_title, titleFont, titleBrush, new RectangleF(textX, titleY, textAreaWidth, 24), sfTitle);
             }
 
             int messageY = titleY + 24;
@@ -385,7 +385,7 @@ namespace Dashboard.Services
             using (var bodyFont = new Font("Segoe UI", 9.5f, FontStyle.Regular))
             using (var bodyBrush = new SolidBrush(Color.FromArgb(235, 238, 245)))
             {
-                StringFormat sf = new StringFormat();
+                using StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Near;
                 sf.LineAlignment = StringAlignment.Near;
                 sf.FormatFlags = StringFormatFlags.MeasureTrailingSpaces;
@@ -405,7 +405,7 @@ namespace Dashboard.Services
             using (var xFont = new Font("Segoe UI", 9.5f, FontStyle.Bold))
             using (var xBrush = new SolidBrush(xColor))
             {
-                StringFormat sfX = new StringFormat()
+                using StringFormat sfX = new StringFormat()
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
