@@ -36,6 +36,9 @@ public abstract class FormTest : IDisposable
         Console.SetOut(TextWriter.Synchronized(Page));
         Form = new Form1();
         Bridge = new DashboardJsBridge(Form);
+        // With no sound device, Mono's system sound keeps its pool thread for good and delays the
+        // timers of later tests, so the toasts here play none.
+        Bridge.exeFunctionAwesomium(20, false);
     }
 
     protected void Start()
