@@ -110,13 +110,13 @@ public class UpdateService
             var dlBytes = await _httpClient.GetByteArrayAsync(downloadUrl);
             File.WriteAllBytes(zipPath, dlBytes);
 
-            int gameProcessId = Process.GetCurrentProcess().Id;
+            int dashboardProcessId = Process.GetCurrentProcess().Id;
             var targetDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 
             var psi = new ProcessStartInfo
             {
                 FileName = updaterExe,
-                Arguments = $"--pid {gameProcessId} --zip \"{zipPath}\" --target \"{targetDir}\" --restart",
+                Arguments = $"--pid {dashboardProcessId} --zip \"{zipPath}\" --target \"{targetDir}\" --restart",
                 UseShellExecute = true,
                 Verb = "runas",   // elevates the updater
             };
