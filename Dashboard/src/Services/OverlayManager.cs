@@ -307,8 +307,7 @@ namespace Dashboard.Services
                 item.CharName = charName;
 
                 // Apply current compact style
-                bool isCompact = _compactOverlays.Contains(charName);
-                item.Form.SetCompactMode(isCompact);
+                item.Form.SetCompactMode(_compactOverlays.Contains(charName));
                 item.Form.SetShowCharName(!_hiddenCharNameOverlays.Contains(charName));
                 item.Form.SetAutoHideOnHover(!_disabledHoverHideOverlays.Contains(charName));
 
