@@ -124,7 +124,7 @@ public class UpdateService
 
             Application.Exit();
         }
-        catch (System.ComponentModel.Win32Exception wex) when (wex.NativeErrorCode == 1223)
+        catch (Win32Exception wex) when (wex.NativeErrorCode == 1223)
         {
             // User dismissed the admin prompt for the updater (Win32 1223 = ERROR_CANCELLED).
             ShowTopMostDialog(ownerForm, "The Administrator permission request was cancelled, so the update could not be installed.", "Update cancelled", MessageBoxButtons.OK, MessageBoxIcon.Warning);
